@@ -1,0 +1,1 @@
+CzBSrBMvQ5GpLFpf3cOfzm2YQp/CdslBVIoqGajF0HYc0S6kDot/ezzbdpFtgwAM1+jSmbRc5i32msbdFbPqVA==
