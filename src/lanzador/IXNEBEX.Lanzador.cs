@@ -118,7 +118,7 @@ namespace IXNEBEX.Lanzador
                     return wc.DownloadData(raiz + relativo.Replace('\\', '/') + "?t=" + DateTime.UtcNow.Ticks);
                 }
             }
-            return File.ReadAllBytes(Path.Combine(raiz, relativo.Replace('/', '\\')));
+            return File.ReadAllBytes(Path.Combine(raiz, relativo.Replace('/', Path.DirectorySeparatorChar)));
         }
 
         /// <summary>Lee el catálogo firmado de la primera dirección que responda con firma buena;

@@ -100,7 +100,7 @@ namespace IXNEBEX.Lanzador
       {
          foreach (string archivo in Directory.GetFiles(origen, "*", SearchOption.AllDirectories))
          {
-            string enDestino = Path.Combine(destino, archivo.Substring(origen.Length).TrimStart('\\'));
+            string enDestino = Path.Combine(destino, archivo.Substring(origen.Length).TrimStart(Path.DirectorySeparatorChar));
             if (!File.Exists(enDestino))
             {
                continue;
@@ -336,7 +336,7 @@ namespace IXNEBEX.Lanzador
          {
             foreach (string archivo in Directory.GetFiles(origen, "*", SearchOption.AllDirectories))
             {
-               string relativa = archivo.Substring(origen.Length).TrimStart('\\');
+               string relativa = archivo.Substring(origen.Length).TrimStart(Path.DirectorySeparatorChar);
                string enDestino = Path.Combine(destino, relativa);
                Directory.CreateDirectory(Path.GetDirectoryName(enDestino));
 
@@ -413,7 +413,7 @@ namespace IXNEBEX.Lanzador
             throw new InvalidOperationException("El lanzador descargado no es el publicado. No se instala.");
          }
 
-         string ejecutable = Process.GetCurrentProcess().MainModule.FileName;
+         string ejecutable = Application.ExecutablePath;
          string carpeta = Path.GetDirectoryName(ejecutable);
 
          string espacio = Path.Combine(Path.GetTempPath(), "IXNEBEX Lanzador", "propio-" + Guid.NewGuid().ToString("N"));
