@@ -53,7 +53,7 @@ namespace IXNEBEX.Lanzador.Tests {
             using (var http = new HttpListener()) {
                 http.Prefixes.Add("http://127.0.0.1:" + puerto + "/");
                 http.Start();
-                Task servir = Task.Run(() => {
+                Task.Run(() => {
                     HttpListenerContext c = http.GetContext();
                     byte[] datos = File.ReadAllBytes(Path.Combine(_servidor, c.Request.Url.AbsolutePath.Substring(1)));
                     c.Response.OutputStream.Write(datos, 0, datos.Length);
@@ -61,7 +61,6 @@ namespace IXNEBEX.Lanzador.Tests {
                 });
                 Environment.SetEnvironmentVariable("IXNEBEX_CATALOGO", "http://127.0.0.1:" + puerto);
                 Assert.Equal("IXNEBEX Herramientas 2.0.0 instalado.", Instalador.Instalar(_app, _ => { }));
-                servir.Wait(5000);
             }
             string guardado = Directory.GetFiles(Path.Combine(Instalador.Datos, "copias"), _app.Archivo, SearchOption.AllDirectories).Single();
             Assert.Equal(File.ReadAllBytes(Viejo), File.ReadAllBytes(guardado));
