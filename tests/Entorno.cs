@@ -53,11 +53,10 @@ namespace IXNEBEX.Lanzador.Tests {
         }
 
         /// <summary>Pone a mano en Extensions el archivo de una app, como si ya estuviera instalada.</summary>
-        internal static string PonerInstalada(AppPublicada app, string archivo) {
+        internal static void PonerInstalada(AppPublicada app, string archivo) {
             string destino = Path.Combine(Instalador.Extensiones, app.Carpeta, app.Archivo);
             Directory.CreateDirectory(Path.GetDirectoryName(destino));
             File.Copy(archivo, destino, true);
-            return destino;
         }
 
         /// <summary>Atiende la ventana hasta que se cumpla la condición (o pasen veinte segundos).</summary>
