@@ -59,9 +59,9 @@ namespace IXNEBEX.Lanzador.Tests {
             File.Copy(archivo, destino, true);
         }
 
-        /// <summary>Atiende la ventana hasta que se cumpla la condición (o pasen veinte segundos).</summary>
-        internal static void Esperar(Func<bool> hecho) {
-            DateTime fin = DateTime.Now.AddSeconds(20);
+        /// <summary>Atiende la ventana hasta que se cumpla la condición (o pasen los segundos dados).</summary>
+        internal static void Esperar(Func<bool> hecho, int segundos = 20) {
+            DateTime fin = DateTime.Now.AddSeconds(segundos);
             while (!hecho() && DateTime.Now < fin) { Application.DoEvents(); Thread.Sleep(20); }
         }
 

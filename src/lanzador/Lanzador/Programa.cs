@@ -83,6 +83,8 @@ namespace IXNEBEX.Lanzador
          _icono.BalloonTipClicked += delegate { Abrir(); };
          _icono.Click += delegate { Abrir(); };
 
+         // Aún no corre el bucle de mensajes: sin este contexto, la comprobación seguiría en otro hilo.
+         SynchronizationContext.SetSynchronizationContext(new WindowsFormsSynchronizationContext());
          Comprobar();
       }
 
