@@ -1,3 +1,4 @@
+using System.Reflection;
 using System.Threading;
 using Xunit;
 
@@ -14,6 +15,21 @@ namespace IXNEBEX.Lanzador.Tests {
                 Esperar(() => hilo != null, 45);
             }
             Assert.Equal(Thread.CurrentThread.ManagedThreadId, hilo);
+        }
+
+        [Fact]
+        public void LaVentanaAbiertaDesdeElAvisoLoCierraAlCerrarse() {
+            bool cerrado = false;
+            using (var avisador = new Avisador()) {
+                avisador.ThreadExit += delegate { cerrado = true; };
+                typeof(Avisador).GetMethod("Abrir", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(avisador, null);
+                avisador.ExitThread();   // el minuto del globo pasa con la ventana abierta
+                Assert.False(cerrado);
+
+                avisador.MainForm.Close();
+                Esperar(() => cerrado, 5);
+            }
+            Assert.True(cerrado);
         }
     }
 }

@@ -133,7 +133,8 @@ namespace IXNEBEX.Lanzador
          _icono.Visible = false;
 
          VentanaLanzador ventana = new VentanaLanzador();
-         ventana.FormClosed += delegate { ExitThread(); };
+         // Al cerrarse aún se ve: deja de ser la ventana que retiene el aviso.
+         ventana.FormClosed += delegate { MainForm = null; ExitThread(); };
          MainForm = ventana;
          ventana.Show();
       }
