@@ -1,4 +1,3 @@
-using System.Reflection;
 using System.Threading;
 using Xunit;
 
@@ -22,12 +21,12 @@ namespace IXNEBEX.Lanzador.Tests {
             bool cerrado = false;
             using (var avisador = new Avisador()) {
                 avisador.ThreadExit += delegate { cerrado = true; };
-                typeof(Avisador).GetMethod("Abrir", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(avisador, null);
+                Llamar(avisador, "Abrir");
                 avisador.ExitThread();   // el minuto del globo pasa con la ventana abierta
                 Assert.False(cerrado);
 
                 avisador.MainForm.Close();
-                Esperar(() => cerrado, 5);
+                Esperar(() => cerrado);
             }
             Assert.True(cerrado);
         }

@@ -68,5 +68,9 @@ namespace IXNEBEX.Lanzador.Tests {
         internal static T Campo<T>(object objeto, string nombre) {
             return (T)objeto.GetType().GetField(nombre, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(objeto);
         }
+
+        internal static void Llamar(object objeto, string metodo, params object[] argumentos) {
+            objeto.GetType().GetMethod(metodo, BindingFlags.NonPublic | BindingFlags.Instance).Invoke(objeto, argumentos);
+        }
     }
 }

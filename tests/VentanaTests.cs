@@ -49,9 +49,5 @@ namespace IXNEBEX.Lanzador.Tests {
                 Assert.All(botones, b => Assert.True(b.Enabled));
             }
         }
-
-        static void Llamar(object objeto, string metodo, params object[] argumentos) {
-            objeto.GetType().GetMethod(metodo, BindingFlags.NonPublic | BindingFlags.Instance).Invoke(objeto, argumentos);
-        }
     }
 }
