@@ -96,7 +96,7 @@ namespace IXNEBEX.Lanzador
       }
 
       /// <summary>Primer archivo del paquete que está abierto en el destino; null si ninguno.</summary>
-      private static String Bloqueado(string origen, string destino)
+      private static string Bloqueado(string origen, string destino)
       {
          foreach (string archivo in Directory.GetFiles(origen, "*", SearchOption.AllDirectories))
          {
@@ -254,7 +254,7 @@ namespace IXNEBEX.Lanzador
                app.Id + "-" + complemento.Id + "\\" + (previa ?? "nada"), progreso);
 
             string quedo = VersionComplemento(app, complemento);
-            if (!String.Equals(quedo, complemento.Version, StringComparison.OrdinalIgnoreCase))
+            if (!string.Equals(quedo, complemento.Version, StringComparison.OrdinalIgnoreCase))
             {
                throw new InvalidOperationException(
                   "Tras copiar, " + complemento.Nombre + " dice ser " + (quedo ?? "ninguno")
@@ -279,7 +279,7 @@ namespace IXNEBEX.Lanzador
          progreso("Descargando " + rotulo + "…");
          byte[] datos = Origen.Descargar(paquete.Ruta);
 
-         if (!String.Equals(Origen.Sha256(datos), paquete.Sha256, StringComparison.OrdinalIgnoreCase))
+         if (!string.Equals(Origen.Sha256(datos), paquete.Sha256, StringComparison.OrdinalIgnoreCase))
          {
             // Un número malo se atrapa aquí: es el único sitio por el que puede entrar
             // otro paquete distinto de el que se publicó.
@@ -300,7 +300,7 @@ namespace IXNEBEX.Lanzador
             ZipFile.ExtractToDirectory(zip, desempaquetado);
 
             // Lo abierto no se pisa a medias: se valora entero antes de empezar a copiar.
-            String abierto = Bloqueado(desempaquetado, destino);
+            string abierto = Bloqueado(desempaquetado, destino);
             if (abierto != null)
             {
                throw new InvalidOperationException(abierto + " está abierto por otro programa (¿ESPRIT?). Ciérrelo y vuelva a probar.");

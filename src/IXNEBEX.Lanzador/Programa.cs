@@ -2,6 +2,7 @@ using System;
 using System.Drawing;
 using System.Linq;
 using System.Threading;
+using System.Threading.Tasks;
 using System.Windows.Forms;
 
 namespace IXNEBEX.Lanzador
@@ -73,7 +74,7 @@ namespace IXNEBEX.Lanzador
 
          try
          {
-            _icono.Icon = System.Drawing.Icon.ExtractAssociatedIcon(Application.ExecutablePath);
+            _icono.Icon = Icon.ExtractAssociatedIcon(Application.ExecutablePath);
          }
          catch (Exception)
          {
@@ -91,11 +92,11 @@ namespace IXNEBEX.Lanzador
       private async void Comprobar()
       {
          // Treinta segundos de espera antes de llamar al servicio.
-         await System.Threading.Tasks.Task.Delay(30000);
+         await Task.Delay(30000);
 
          try
          {
-            Catalogo catalogo = await System.Threading.Tasks.Task.Run(() => Origen.Leer());
+            Catalogo catalogo = await Task.Run(() => Origen.Leer());
 
             string[] nuevas = (catalogo.Apps ?? new AppPublicada[0])
                .Where(Instalador.HayNueva)
@@ -119,7 +120,7 @@ namespace IXNEBEX.Lanzador
                ToolTipIcon.Info);
 
             // El globo no avisa de cuándo deja de verse: pasado un minuto se apaga el aviso.
-            await System.Threading.Tasks.Task.Delay(60000);
+            await Task.Delay(60000);
             ExitThread();
          }
          catch (Exception)
