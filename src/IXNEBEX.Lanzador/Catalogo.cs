@@ -1,16 +1,13 @@
 using System;
 using System.Collections.Generic;
-using System.Drawing;
-using System.Drawing.Drawing2D;
 using System.IO;
-using System.IO.Compression;
 using System.Linq;
 using System.Net;
 using System.Runtime.Serialization;
 using System.Runtime.Serialization.Json;
 using System.Security.Cryptography;
 using System.Text;
-using System.Windows.Forms;
+using IXNEBEX.Licencias;
 
 namespace IXNEBEX.Lanzador
 {
@@ -94,8 +91,8 @@ namespace IXNEBEX.Lanzador
         {
             if (string.IsNullOrWhiteSpace(valor)) return;
 
-            string sin = Normalizar(valor.Trim());
-            if (!lista.Contains(sin, StringComparer.OrdinalIgnoreCase)) lista.Add(sin);
+            string direccion = Normalizar(valor.Trim());
+            if (!lista.Contains(direccion, StringComparer.OrdinalIgnoreCase)) lista.Add(direccion);
         }
 
         private static string Normalizar(string valor)
@@ -138,7 +135,7 @@ namespace IXNEBEX.Lanzador
                 catch (Exception e) { fallos.Add(Corta(raiz) + ": " + e.Message); }
             }
             throw new InvalidOperationException(fallos.Count == 1 ? fallos[0]
-                : "ninguna dirección responde · " + string.Join(" · ", fallos.ToArray()));
+                : "ninguna dirección responde · " + string.Join(" · ", fallos));
         }
 
         private static Catalogo LeerDe(string raiz)
@@ -148,7 +145,7 @@ namespace IXNEBEX.Lanzador
             byte[] firma;
             try { firma = Convert.FromBase64String(Encoding.ASCII.GetString(DescargarDe(raiz, "catalogo.json.sig")).Trim()); }
             catch (Exception e) { throw new InvalidOperationException("el catálogo no trae firma (" + e.Message + ")"); }
-            if (!IXNEBEX.Licencias.Licencia.VerificarFirma(IXNEBEX.Licencias.Licencia.PropositoCatalogo, datos, firma))
+            if (!Licencia.VerificarFirma(Licencia.PropositoCatalogo, datos, firma))
                 throw new InvalidOperationException("la firma del catálogo NO es de IXNEBEX, no se usa");
 
             using (MemoryStream ms = new MemoryStream(datos))
@@ -170,7 +167,7 @@ namespace IXNEBEX.Lanzador
                 foreach (string o in catalogo.Origenes)
                     if (o != null && o.StartsWith("https://", StringComparison.OrdinalIgnoreCase)) Anadir(lista, o);
                 Directory.CreateDirectory(Instalador.Datos);
-                File.WriteAllLines(Guardadas, lista.ToArray());
+                File.WriteAllLines(Guardadas, lista);
             }
             catch (Exception) { /* sin datos: bastará el de fábrica */ }
         }
