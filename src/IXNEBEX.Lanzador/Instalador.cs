@@ -281,8 +281,8 @@ namespace IXNEBEX.Lanzador
 
          if (!string.Equals(Origen.Sha256(datos), paquete.Sha256, StringComparison.OrdinalIgnoreCase))
          {
-            // Un número malo se atrapa aquí: es el único sitio por el que puede entrar
-            // otro paquete distinto de el que se publicó.
+            // Una huella mala se atrapa aquí: es el único sitio por el que puede entrar
+            // otro paquete distinto del que se publicó.
             throw new InvalidOperationException(rotulo + ": el paquete descargado no es el publicado (la huella no coincide). No se instala.");
          }
 
@@ -408,8 +408,8 @@ namespace IXNEBEX.Lanzador
 
          if (!string.Equals(Origen.Sha256(datos), paquete.Sha256, StringComparison.OrdinalIgnoreCase))
          {
-            // Un número malo se atrapa aquí: de lo que se va a relanzar no puede entrar
-            // otro paquete distinto de el que se publicó.
+            // Una huella mala se atrapa aquí: de lo que se va a relanzar no puede entrar
+            // otro paquete distinto del que se publicó.
             throw new InvalidOperationException("El lanzador descargado no es el publicado. No se instala.");
          }
 
